@@ -1,13 +1,13 @@
 #!/usr/bin/env bash
-# 构建，在后台启动站点（./start.sh），通过 nginx 运行 tests/ 中的测试，再停止所启动的进程；以测试的结果退出
+# 在后台构建并启动站点（./start.sh），通过 nginx 运行 tests/ 中的测试，再停止所启动的进程；以测试的结果退出
 set -u
 cd "$(dirname "$0")"
 export PORT=${PORT:-8080}
-dotnet build src/imagesShow.csproj -v q -nologo || exit 1
 mkdir -p run
 ./start.sh > run/start.log 2>&1 &
 pid=$!
 for i in $(seq 120); do
+    kill -0 $pid 2>/dev/null || break
     curl -sf -o /dev/null "http://127.0.0.1:$PORT/Base/imageUpload/imagesShow.aspx" && break
     sleep 1
 done

@@ -53,13 +53,14 @@ public class sqlServerStandIn
     static void Serve(TcpClient client)
     {
         using (client)
-        using (NetworkStream stream = client.GetStream())
+        using (BinaryReader reader = new BinaryReader(client.GetStream()))
         {
+            Stream stream = reader.BaseStream;
+            byte type;
+            byte[] message;
             try
             {
-                byte type;
-                byte[] message;
-                while ((message = ReadMessage(stream, out type)) != null)
+                while ((message = ReadMessage(reader, out type)) != null)
                 {
                     if (type == 0x12) Send(stream, PreloginReply());
                     else if (type == 0x10) Send(stream, LoginReply());
@@ -73,33 +74,20 @@ public class sqlServerStandIn
         }
     }
 
-    //读取一条完整的消息（可能由多个包组成，状态位 0x01 表示最后一个包）
-    static byte[] ReadMessage(Stream stream, out byte type)
+    //读取一条完整的消息（可能由多个包组成，状态位 0x01 表示最后一个包）；连接关闭时返回 null
+    static byte[] ReadMessage(BinaryReader reader, out byte type)
     {
         MemoryStream message = new MemoryStream();
-        byte[] header = new byte[8];
         type = 0;
         while (true)
         {
-            if (!ReadFull(stream, header, 8)) return null;
+            byte[] header = reader.ReadBytes(8);
+            if (header.Length < 8) return null;
             type = header[0];
-            byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
-            if (!ReadFull(stream, body, body.Length)) return null;
+            byte[] body = reader.ReadBytes((header[2] << 8 | header[3]) - 8);
             message.Write(body, 0, body.Length);
             if ((header[1] & 0x01) != 0) return message.ToArray();
         }
-    }
-
-    static bool ReadFull(Stream stream, byte[] buffer, int count)
-    {
-        int read = 0;
-        while (read < count)
-        {
-            int n = stream.Read(buffer, read, count - read);
-            if (n <= 0) return false;
-            read += n;
-        }
-        return true;
     }
 
     //按 4096 字节分包发送，类型 0x04（表格结果）
@@ -179,7 +167,7 @@ public class sqlServerStandIn
                     {
                         string name = statement.Substring(verb.Length).Trim().Split(' ', '\t', '\r', '\n')[0];
                         WriteError(w, 2812, "Could not find stored procedure '" + name + "'.");
-                        return Finish(w);
+                        break;
                     }
                     using (SqliteCommand cmd = new SqliteCommand(Translate(statement), db))
                     using (SqliteDataReader reader = cmd.ExecuteReader())
@@ -205,7 +193,7 @@ public class sqlServerStandIn
                 catch (SqliteException ex)
                 {
                     WriteError(w, ex.Message.Contains("no such table") ? 208 : 50000, ex.Message);
-                    return Finish(w);
+                    break;
                 }
             }
         }
@@ -227,12 +215,7 @@ public class sqlServerStandIn
         w.Write((byte)0);
         w.Write((byte)0);
         w.Write(1);
-    }
-
-    static byte[] Finish(BinaryWriter w)
-    {
         WriteDone(w, 0x02, 0xC1, 0);
-        return ((MemoryStream)w.BaseStream).ToArray();
     }
 
     //所有列都以 NVARCHAR(4000) 返回

@@ -9,7 +9,7 @@ public class ImagesShowTests
     static readonly string PageFolder = Path.Combine(FindRoot(AppContext.BaseDirectory), "src", "Base", "imageUpload");
     static readonly byte[] Png = File.ReadAllBytes(Path.Combine(FindRoot(AppContext.BaseDirectory), "tests", "a.png"));
 
-    static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "start.sh")) ? dir : FindRoot(Path.GetDirectoryName(dir)!);
+    static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "start.sh")) ? dir : FindRoot(Path.GetDirectoryName(dir));
 
     // 每次运行用新的 imageid，避免与上次留下的数据冲突
     static string Slot(string name) => "iformid=1&tablename=T&irecno=5&imageid=" + name + DateTime.Now.Ticks;
@@ -17,7 +17,7 @@ public class ImagesShowTests
     static Task<string> Get(string query) => Http.GetStringAsync("imagesShow.aspx?" + query);
 
     // 像浏览器一样：先 GET 页面取 __VIEWSTATE 等隐藏字段，再以 multipart 提交按钮
-    static async Task<string> Post(string query, string button, byte[]? file = null, string type = "image/png")
+    static async Task<string> Post(string query, string button, byte[] file = null, string type = "image/png")
     {
         string page = await Get(query);
         var form = new MultipartFormDataContent();
