@@ -47,6 +47,7 @@ public class ImagesShowTests
     {
         var response = await Http.GetAsync("imagesShow.aspx?iformid=1&tablename=T&irecno=5&imageid=a&width=200&height=100");
         Assert.Equal(200, (int)response.StatusCode);
+        Assert.Equal("utf-8", response.Content.Headers.ContentType!.CharSet);
         string view = await response.Content.ReadAsStringAsync();
         Assert.Contains("height:100px;width:200px", Image1(view, "style"));
         Assert.Equal(("5", "T", "1", "openImageWindow(this)"), (Image1(view, "iTableRecNo"), Image1(view, "tablename"), Image1(view, "iformid"), Image1(view, "onclick")));
