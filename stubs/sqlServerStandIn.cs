@@ -265,7 +265,7 @@ public class sqlServerStandIn
             else if (quoted) continue;
             else if (c == '(') depth++;
             else if (c == ')') depth--;
-            else if (depth == 0 && i > start && (i == 0 || !IsWordChar(sql[i - 1])) && Regex.IsMatch(sql.Substring(i), @"^(delete|insert|select|update|exec)\b", RegexOptions.IgnoreCase))
+            else if (depth == 0 && i > start && !IsWordChar(sql[i - 1]) && Regex.IsMatch(sql.Substring(i), @"^(delete|insert|select|update|exec)\b", RegexOptions.IgnoreCase))
             {
                 Add(statements, sql.Substring(start, i - start));
                 start = i;

@@ -6,8 +6,9 @@ using Xunit;
 public class ImagesShowTests
 {
     static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + (Environment.GetEnvironmentVariable("PORT") ?? "8080") + "/Base/imageUpload/") };
-    static readonly string PageFolder = Path.Combine(FindRoot(AppContext.BaseDirectory), "src", "Base", "imageUpload");
-    static readonly byte[] Png = File.ReadAllBytes(Path.Combine(FindRoot(AppContext.BaseDirectory), "tests", "a.png"));
+    static readonly string Root = FindRoot(AppContext.BaseDirectory);
+    static readonly string PageFolder = Path.Combine(Root, "src", "Base", "imageUpload");
+    static readonly byte[] Png = File.ReadAllBytes(Path.Combine(Root, "tests", "a.png"));
 
     static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "start.sh")) ? dir : FindRoot(Path.GetDirectoryName(dir));
 
@@ -47,7 +48,7 @@ public class ImagesShowTests
     {
         var response = await Http.GetAsync("imagesShow.aspx?iformid=1&tablename=T&irecno=5&imageid=a&width=200&height=100");
         Assert.Equal(200, (int)response.StatusCode);
-        Assert.Equal("utf-8", response.Content.Headers.ContentType!.CharSet);
+        Assert.Equal("utf-8", response.Content.Headers.ContentType.CharSet);
         string view = await response.Content.ReadAsStringAsync();
         Assert.Contains("height:100px;width:200px", Image1(view, "style"));
         Assert.Equal(("5", "T", "1", "openImageWindow(this)"), (Image1(view, "iTableRecNo"), Image1(view, "tablename"), Image1(view, "iformid"), Image1(view, "onclick")));
