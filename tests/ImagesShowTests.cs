@@ -18,7 +18,7 @@ public class ImagesShowTests
     static Task<string> Get(string query) => Http.GetStringAsync("imagesShow.aspx?" + query);
 
     // 像浏览器一样：先 GET 页面取 __VIEWSTATE 等隐藏字段，再以 multipart 提交按钮
-    static async Task<string> Post(string query, string button, byte[] file = null, string type = "image/png")
+    static async Task<string> Post(string query, string button, byte[] file = null, string type = "image/png", string name = "a.png")
     {
         string page = await Get(query);
         var form = new MultipartFormDataContent();
@@ -28,7 +28,7 @@ public class ImagesShowTests
         form.Add(new StringContent(Regex.Match(page, "name=\"" + button + "\" value=\"([^\"]*)\"").Groups[1].Value), button);
         var content = new ByteArrayContent(file ?? Array.Empty<byte>());
         content.Headers.ContentType = new MediaTypeHeaderValue(file == null ? "application/octet-stream" : type);
-        content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"FileUpload1\"", FileName = file == null ? "\"\"" : "a.png" };
+        content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"FileUpload1\"", FileName = file == null ? "\"\"" : "\"" + name + "\"" };
         form.Add(content);
         var response = await Http.PostAsync("imagesShow.aspx?" + query, form);
         return await response.Content.ReadAsStringAsync();
@@ -36,9 +36,9 @@ public class ImagesShowTests
 
     static string Image1(string page, string attribute) => Regex.Match(Regex.Match(page, "<img id=\"Image1\"[^>]*>").Value, " " + attribute + "=\"([^\"]*)\"").Groups[1].Value;
 
-    static async Task<string> Upload(string slot)
+    static async Task<string> Upload(string slot, string name = "a.png")
     {
-        string page = await Post(slot + "&usetype=edit", "btn", Png);
+        string page = await Post(slot + "&usetype=edit", "btn", Png, "image/png", name);
         Assert.StartsWith("images/" + DateTime.Now.ToString("yyyy-MM") + "/1_T_5_", Image1(page, "src"));
         return page;
     }
@@ -65,7 +65,8 @@ public class ImagesShowTests
     {
         string slot = Slot("L");
         Assert.Equal("", await Get(slot + "&otype=getListImage"));
-        string src = Image1(await Upload(slot), "src");
+        string src = Image1(await Upload(slot, "R&D.png"), "src");
+        Assert.EndsWith("_R&amp;D.png", src);
         string name = src.Substring(src.IndexOf('_', src.IndexOf(slot.Split('=').Last())) + 1);
         string list = await Get(slot + "&otype=getListImage");
         Assert.Contains("<img alt=\"" + name + "\" width=\"25px\" height=\"25px\" src=\"/Base/imageUpload/" + src + "\"", list);
@@ -79,7 +80,7 @@ public class ImagesShowTests
     {
         string slot = Slot("N");
         Assert.Equal("", await Get(slot + "&otype=getListImageN&index=2"));
-        string src = Image1(await Upload(slot), "src");
+        string src = Image1(await Upload(slot, "R&D.png"), "src");
         string list = await Get(slot + "&otype=getListImageN&index=2");
         Assert.StartsWith("<img source=\"image_T_5_" + slot.Split('=').Last() + "_2\"", list);
         Assert.Contains(" src=\"/Base/imageUpload/" + src + "\" />", list);

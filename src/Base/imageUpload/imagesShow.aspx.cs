@@ -46,7 +46,7 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                     Response.Clear();
                     string path = "/Base/imageUpload/images/" + dtImage.Rows[0]["sYearMonth"] + "/" + iformid + "_" + tablename + "_" + irecno + "_" + imageid + "_" + dtImage.Rows[0]["sFileName"].ToString();
                     Response.ContentType = "text/html";
-                    Response.Write("<div style=\"margin:auto; width:30px;height:30px;border:solid 1px #a0a0a0;\"><img alt=\"" + dtImage.Rows[0]["sFileName"].ToString() + "\" width=\"25px\" height=\"25px\" src=\"" + path + "\" onmouseover=\"ShowFloatingImage(this, 300, 300);\" /></div>");
+                    Response.Write("<div style=\"margin:auto; width:30px;height:30px;border:solid 1px #a0a0a0;\"><img alt=\"" + HttpUtility.HtmlEncode(dtImage.Rows[0]["sFileName"].ToString()) + "\" width=\"25px\" height=\"25px\" src=\"" + HttpUtility.HtmlEncode(path) + "\" onmouseover=\"ShowFloatingImage(this, 300, 300);\" /></div>");
                     Response.End();
                 }
                 else
@@ -72,7 +72,7 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                     string path = "/Base/imageUpload/images/" + dtImage.Rows[0]["sYearMonth"] + "/" + iformid + "_" + tablename + "_" + irecno + "_" + imageid + "_" + dtImage.Rows[0]["sFileName"].ToString();
                     Response.ContentType = "text/html";
                     
-                    Response.Write("<img source=\"image_" + tablename + "_" + irecno + "_" + imageid + "_" + index + "\"" + " alt=\"" + dtImage.Rows[0]["sFileName"].ToString() + "\" width=\"25px\" height=\"25px\" style=\"border:0px;\" src=\"" + path + "\" />");
+                    Response.Write("<img source=\"" + HttpUtility.HtmlEncode("image_" + tablename + "_" + irecno + "_" + imageid + "_" + index) + "\"" + " alt=\"" + HttpUtility.HtmlEncode(dtImage.Rows[0]["sFileName"].ToString()) + "\" width=\"25px\" height=\"25px\" style=\"border:0px;\" src=\"" + HttpUtility.HtmlEncode(path) + "\" />");
                     Response.End();
                 }
                 else
