@@ -110,6 +110,7 @@ public class ImagesShowTests
         string slot = Slot("C") + "&usetype=edit&filesize=1";
         Assert.Contains("alert('你还没有选择文件')", await Post(slot, "btn"));
         Assert.Contains("alert('文件格式不正确！')", await Post(slot, "btn", Png, "text/plain"));
+        Assert.Contains("alert('文件格式不正确！')", await Post(slot, "btn", Png, "image/png", "a.txt"));
         Assert.Contains("alert(\"文件太大，不能超过1M\")", await Post(slot, "btn", new byte[1048577]));
         Assert.Equal("", await Get(slot + "&otype=getListImage"));
     }

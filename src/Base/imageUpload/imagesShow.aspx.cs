@@ -127,6 +127,7 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
         if (FileUpload1.HasFile)
         {
             string type = FileUpload1.PostedFile.ContentType.ToLower();
+            string extension = Path.GetExtension(FileUpload1.FileName).ToLower();//只接受图片的扩展名，以免保存可在服务器上执行的文件
             int filecount = FileUpload1.PostedFile.ContentLength;//获取文件大小
             int filesize = Request["filesize"] == null ? 4 : int.Parse(Request["filesize"].ToString());//文件上传的大小，默认为4M
             if (filecount > 1048576 * filesize)
@@ -135,7 +136,7 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
             }
             else
             {
-                if (type.Contains("image"))
+                if (type.Contains("image") && Array.IndexOf(new string[] { ".bmp", ".gif", ".jpeg", ".jpg", ".png", ".webp" }, extension) >= 0)
                 {
                     #region //判断图片格式 类型转换
                     string iformid = Request.QueryString["iformid"] == null ? "" : Request.QueryString["iformid"].ToString();
