@@ -204,12 +204,15 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                                             File.Delete(f);
                                         }
                                         int point = awhere.LastIndexOf(".");
-                                        string newstrnamea = awhere.Substring(0, point);
-                                        string newfilenamea = newstrnamea + "_compress." + awhere.Substring(point + 1, awhere.Length - point - 1);
-                                        string fa = Server.MapPath("images/" + newfilenamea);
-                                        if (File.Exists(fa))
+                                        if (point >= 0)//文件名没有扩展名时没有缩略图
                                         {
-                                            File.Delete(fa);
+                                            string newstrnamea = awhere.Substring(0, point);
+                                            string newfilenamea = newstrnamea + "_compress." + awhere.Substring(point + 1, awhere.Length - point - 1);
+                                            string fa = Server.MapPath("images/" + newfilenamea);
+                                            if (File.Exists(fa))
+                                            {
+                                                File.Delete(fa);
+                                            }
                                         }
                                     }
                                 }
@@ -286,12 +289,15 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                     File.Delete(deleteFile);//删除文件--此处是以文件名存储的，如果改变储存时的格式要同时改变删除格式 
                 }
                 int filepoint = fname.LastIndexOf(".");
-                string newstrname = fname.Substring(0, filepoint);
-                string newfilename = newstrname + "_compress." + fname.Substring(filepoint + 1, fname.Length - filepoint - 1);
-                string deleteCompressFile = deletePath + "//" + dt + "//" + iformid + "_" + tablename + "_" + irecno + "_" + imageid + "_" + newfilename;
-                if (IsInsideFolder(deletePath, deleteCompressFile) && File.Exists(deleteCompressFile))
+                if (filepoint >= 0)//没有记录或文件名没有扩展名时没有缩略图
                 {
-                    File.Delete(deleteCompressFile);//删除文件--此处是以文件名存储的，如果改变储存时的格式要同时改变删除格式 
+                    string newstrname = fname.Substring(0, filepoint);
+                    string newfilename = newstrname + "_compress." + fname.Substring(filepoint + 1, fname.Length - filepoint - 1);
+                    string deleteCompressFile = deletePath + "//" + dt + "//" + iformid + "_" + tablename + "_" + irecno + "_" + imageid + "_" + newfilename;
+                    if (IsInsideFolder(deletePath, deleteCompressFile) && File.Exists(deleteCompressFile))
+                    {
+                        File.Delete(deleteCompressFile);//删除文件--此处是以文件名存储的，如果改变储存时的格式要同时改变删除格式 
+                    }
                 }
                 this.Image1.ImageUrl = "";
                 ClientScript.RegisterStartupScript(GetType(), "", "<script>alert(\"删除成功！\");</script>");
