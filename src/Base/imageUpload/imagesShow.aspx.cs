@@ -103,8 +103,8 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                 DataTable dt1 = sh.getTableData("select iRecNo,sYearMonth,sFileName,iTableRecNo from FileUplad where iformid='" + SqlValue(iformid) + "' and sTableName='" + SqlValue(tablename) + "' and iTableRecNo='" + SqlValue(irecno) + "' and sImageID='" + SqlValue(imageid) + "'");
                 if (dt1.Rows.Count > 0)
                 {
-                    string sql = "/Base/imageUpload/images/" + dt1.Rows[0]["sYearMonth"].ToString() + "/" + iformid + "_" + tablename + "_" + irecno + "_" + imageid + "_" + dt1.Rows[0]["sFileName"].ToString();
-                    this.Image1.ImageUrl = sql;
+                    string path = "/Base/imageUpload/images/" + dt1.Rows[0]["sYearMonth"].ToString() + "/" + iformid + "_" + tablename + "_" + irecno + "_" + imageid + "_" + dt1.Rows[0]["sFileName"].ToString();
+                    this.Image1.ImageUrl = path;
                     Image1.Attributes.Add("iRecNo", dt1.Rows[0]["iRecNo"].ToString());
                 }
                 this.Image1.Attributes.Add("iTableRecNo", irecno);
@@ -128,9 +128,9 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
         {
             string type = FileUpload1.PostedFile.ContentType.ToLower();
             string extension = Path.GetExtension(FileUpload1.FileName).ToLower();//只接受图片的扩展名，以免保存可在服务器上执行的文件
-            int filecount = FileUpload1.PostedFile.ContentLength;//获取文件大小
+            int filelength = FileUpload1.PostedFile.ContentLength;//获取文件大小
             int filesize = Request["filesize"] == null ? 4 : int.Parse(Request["filesize"].ToString());//文件上传的大小，默认为4M
-            if (filecount > 1048576 * filesize)
+            if (filelength > 1048576 * filesize)
             {
                 ClientScript.RegisterStartupScript(GetType(), "", "<script>alert(\"文件太大，不能超过" + filesize.ToString() + "M\")</script>");//判断文件是否超过上传的大小
             }
@@ -197,17 +197,17 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                                 {
                                     for (int i = 0; i < dt2.Rows.Count; i++)
                                     {
-                                        string awhere = dt2.Rows[i]["sPath"].ToString();
-                                        string f = Server.MapPath("images/" + awhere);
+                                        string spath = dt2.Rows[i]["sPath"].ToString();
+                                        string f = Server.MapPath("images/" + spath);
                                         if (File.Exists(f))
                                         {
                                             File.Delete(f);
                                         }
-                                        int point = awhere.LastIndexOf(".");
+                                        int point = spath.LastIndexOf(".");
                                         if (point >= 0)//文件名没有扩展名时没有缩略图
                                         {
-                                            string newstrnamea = awhere.Substring(0, point);
-                                            string newfilenamea = newstrnamea + "_compress." + awhere.Substring(point + 1, awhere.Length - point - 1);
+                                            string newstrnamea = spath.Substring(0, point);
+                                            string newfilenamea = newstrnamea + "_compress." + spath.Substring(point + 1, spath.Length - point - 1);
                                             string fa = Server.MapPath("images/" + newfilenamea);
                                             if (File.Exists(fa))
                                             {
@@ -225,9 +225,9 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
 
                         #endregion
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ClientScript.RegisterStartupScript(GetType(), "", "<script>alert(\"" + ex3.Message.Replace("\r\n", "\\r\\n").Replace("\n", "\\n") + "\")</script>");
+                        ClientScript.RegisterStartupScript(GetType(), "", "<script>alert(\"" + ex.Message.Replace("\r\n", "\\r\\n").Replace("\n", "\\n") + "\")</script>");
                     }
                     #endregion
                 }
@@ -302,9 +302,9 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                 this.Image1.ImageUrl = "";
                 ClientScript.RegisterStartupScript(GetType(), "", "<script>alert(\"删除成功！\");</script>");
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ClientScript.RegisterStartupScript(GetType(), "", "<script>alert(\"" + ex3.Message.Replace("\r\n", "\\r\\n").Replace("\n", "\\n") + "\")</script>");
+                ClientScript.RegisterStartupScript(GetType(), "", "<script>alert(\"" + ex.Message.Replace("\r\n", "\\r\\n").Replace("\n", "\\n") + "\")</script>");
             }
             #endregion
             this.TextBox1.Text = "";
