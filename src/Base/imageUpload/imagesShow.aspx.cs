@@ -97,8 +97,6 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
             }
             try
             {
-                DateTime dNow = DateTime.Now;
-                string dt = dNow.ToString("yyyy-MM");
                 sqlHelper sh = new sqlHelper(ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString);
                 DataTable dt1 = sh.getTableData("select iRecNo,sYearMonth,sFileName,iTableRecNo from FileUplad where iformid='" + SqlValue(iformid) + "' and sTableName='" + SqlValue(tablename) + "' and iTableRecNo='" + SqlValue(irecno) + "' and sImageID='" + SqlValue(imageid) + "'");
                 if (dt1.Rows.Count > 0)
@@ -146,8 +144,7 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
                     int width = Request.QueryString["width"] == null ? 100 : Convert.ToInt32(Request.QueryString["width"]);
                     int height = Request.QueryString["height"] == null ? 120 : Convert.ToInt32(Request.QueryString["height"]);
                     string imageid = Request.QueryString["imageid"] == null ? "" : Request.QueryString["imageid"].ToString();
-                    DateTime dNow = DateTime.Now;
-                    string dt = dNow.ToString("yyyy-MM");
+                    string dt = DateTime.Now.ToString("yyyy-MM");
                     StringBuilder strsql = new StringBuilder();
                     strsql.Append(" delete from FileUplad where iformid='" + SqlValue(iformid) + "' and sTableName='" + SqlValue(tablename) + "' and iTableRecNo='" + SqlValue(irecno) + "' and sImageID='" + SqlValue(imageid) + "'");
                     strsql.Append(" insert into FileUplad (iFormID,sTableName,iTableRecNo,sYearMonth,sFileName,sFileShowName,sUserID,dInputDate,sImageID,iType) values ");
@@ -255,8 +252,7 @@ public partial class Base_imageUpload_imagesShow : System.Web.UI.Page, System.We
             int width = Request.QueryString["width"] == null ? 100 : Convert.ToInt32(Request.QueryString["width"]);
             int height = Request.QueryString["height"] == null ? 120 : Convert.ToInt32(Request.QueryString["height"]);
             string imageid = Request.QueryString["imageid"] == null ? "" : Request.QueryString["imageid"].ToString();
-            DateTime dNow = DateTime.Now;
-            string dt = dNow.ToString("yyyy-MM");
+            string dt = DateTime.Now.ToString("yyyy-MM");
             StringBuilder strsql = new StringBuilder();
             strsql.Append(" delete from FileUplad where iFormid='" + SqlValue(iformid) + "' and sTableName='" + SqlValue(tablename) + "' and iTableRecNo='" + SqlValue(irecno) + "' and sImageID='" + SqlValue(imageid) + "' ");
             #region 基本删除的执行
